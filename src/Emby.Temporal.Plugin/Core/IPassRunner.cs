@@ -1,0 +1,9 @@
+namespace Emby.Temporal.Plugin.Core;
+
+public enum PassKind
+{
+    /// <summary>Incremental pass.</summary>
+    Incremental,
+    /// <summary>Full validation pass.</summary>
+    FullValidation,
+}
