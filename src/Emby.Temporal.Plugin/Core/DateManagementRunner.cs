@@ -118,7 +118,7 @@ public sealed class DateManagementRunner
             query.MinDateLastSaved = rule.LastIncrementalRunUtc.Value;
         }
 
-        var items = _libraryManager.GetItemList(query, cancellationToken);
+        var items = _libraryManager.GetItemList(query);
         if (items.Length == 0)
         {
             return result;
@@ -179,7 +179,7 @@ public sealed class DateManagementRunner
 
             _libraryManager.UpdateItems(
                 batchForUpdate,
-                baseItem: null,
+                parent: null,
                 ItemUpdateType.MetadataEdit,
                 new MediaBrowser.Controller.Providers.MetadataRefreshOptions(_fileSystem),
                 cancellationToken);

@@ -1,0 +1,15 @@
+// Stand-in for Emby's SDK: MediaBrowser.Model.Logging, written from the plugin's calls.
+
+namespace MediaBrowser.Model.Logging;
+
+public interface ILogManager
+{
+    ILogger GetLogger(string name);
+}
+
+public interface ILogger
+{
+    void Info(string message, params object[] paramList);
+
+    void Debug(string message, params object[] paramList);
+}
