@@ -6,11 +6,21 @@ using MediaBrowser.Model.Serialization;
 
 namespace MediaBrowser.Common.Plugins;
 
+/// <summary>A plugin as the server lists it.</summary>
+public interface IPlugin
+{
+    string Name { get; }
+
+    string Description { get; }
+
+    Guid Id { get; }
+}
+
 /// <summary>
 /// Base class of a plugin with a configuration of type <typeparamref name="T"/>, kept as
 /// XML in <see cref="IApplicationPaths.PluginConfigurationsPath"/>.
 /// </summary>
-public abstract class BasePlugin<T>
+public abstract class BasePlugin<T> : IPlugin
     where T : BasePluginConfiguration, new()
 {
     private readonly IXmlSerializer _xmlSerializer;
