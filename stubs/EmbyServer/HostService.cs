@@ -1,10 +1,20 @@
 // Stand-in for Emby Server's own API: the plugin list and thumbs, plugin pages, scheduled tasks.
-using System.Reflection;
 using MediaBrowser.Common.Plugins;
+using MediaBrowser.Model.Plugins;
 using MediaBrowser.Model.Services;
 using MediaBrowser.Model.Tasks;
 
 namespace EmbyServer;
+
+[Route("/", "GET", Summary = "The web client's page that opens the plugin's config page")]
+public class GetWebClient
+{
+}
+
+[Route("/web/ConfigurationPages", "GET")]
+public class GetConfigurationPages : IReturn<List<PluginPageInfo>>
+{
+}
 
 [Route("/Plugins", "GET")]
 public class GetPlugins : IReturn<List<PluginInfo>>
@@ -51,6 +61,11 @@ public class HostService : IService
 
     /// <summary>A stream to send as it is, with its content type.</summary>
     public record FileResult(Stream Stream, string ContentType);
+
+    public object Get(GetWebClient request) =>
+        new FileResult(typeof(HostService).Assembly.GetManifestResourceStream("EmbyServer.webclient.html")!, "text/html; charset=utf-8");
+
+    public object Get(GetConfigurationPages request) => _plugins.OfType<IHasWebPages>().SelectMany(p => p.GetPages()).ToList();
 
     public object Get(GetPlugins request) => _plugins.Select(p => new PluginInfo(p.Name, p.Id, p.Description)).ToList();
 

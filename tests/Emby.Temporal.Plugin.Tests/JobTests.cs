@@ -174,4 +174,15 @@ public class JobTests
         thumb.ReadExactly(signature);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, signature);
     }
+
+    [Fact]
+    public void Plugin_EveryPageIsANonEmptyEmbeddedResource()
+    {
+        using var server = new TestServer();
+        Assert.All(server.Plugin.GetPages(), page =>
+        {
+            using var resource = typeof(Plugin).Assembly.GetManifestResourceStream(page.EmbeddedResourcePath);
+            Assert.True(resource is { Length: > 0 }, page.EmbeddedResourcePath);
+        });
+    }
 }
