@@ -66,9 +66,7 @@ public class LibraryManager : ILibraryManager
     public List<VirtualFolderInfo> GetVirtualFolders() =>
         _file.Libraries.Select(l => new VirtualFolderInfo { Name = l.Name, Guid = l.Guid }).ToList();
 
-    public long GetInternalId(Guid id) => _libraryInternalIds.TryGetValue(id, out var internalId)
-        ? internalId
-        : _entries.FirstOrDefault(e => e.Item.Id == id)?.Item.InternalId ?? 0;
+    public long GetInternalId(Guid id) => _libraryInternalIds.GetValueOrDefault(id);
 
     public BaseItem[] GetItemList(InternalItemsQuery query) => _entries
         .Where(e => query.AncestorIds is null
