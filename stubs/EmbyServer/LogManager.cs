@@ -16,11 +16,11 @@ public class LogManager : ILogManager
             _name = name;
         }
 
-        public void Info(string message, params object[] paramList) => Write("Info", message, paramList);
+        public void Info(string format, params object[] args) => Write("Info", format, args);
 
-        public void Debug(string message, params object[] paramList) => Write("Debug", message, paramList);
+        public void Debug(string format, params object[] args) => Write("Debug", format, args);
 
-        private void Write(string level, string message, object[] paramList) =>
-            Console.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {level} {_name}: {string.Format(message, paramList)}");
+        private void Write(string level, string format, object[] args) =>
+            Console.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {level} {_name}: {string.Format(format, args)}");
     }
 }

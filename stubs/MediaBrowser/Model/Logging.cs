@@ -9,7 +9,7 @@ public interface ILogManager
 
 public interface ILogger
 {
-    void Info(string message, params object[] paramList);
+    void Info(string format, params object[] args);
 
-    void Debug(string message, params object[] paramList);
+    void Debug(string format, params object[] args);
 }
