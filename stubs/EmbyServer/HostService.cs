@@ -1,5 +1,6 @@
 // Stand-in for Emby Server's own API: the plugin list and thumbs, plugin pages, scheduled tasks.
 using MediaBrowser.Common.Plugins;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Model.Plugins;
 using MediaBrowser.Model.Services;
 using MediaBrowser.Model.Tasks;
@@ -39,6 +40,7 @@ public class GetScheduledTasks : IReturn<List<TaskInfo>>
 }
 
 [Route("/ScheduledTasks/Running/{Key}", "POST")]
+[Authenticated(Roles = "Admin")]
 public class RunScheduledTask : IReturnVoid
 {
     public string Key { get; set; } = string.Empty;

@@ -1,13 +1,16 @@
 // Stand-in for Emby Server: the program that loads the plugin with the stand-in services, routes
 // HTTP requests on 127.0.0.1 to the services' Get/Post/Delete methods by the request classes'
-// [Route] attributes, and runs the scheduled tasks. Usage: EmbyServer <library file> <data folder> [port]
+// [Route] attributes, and runs the scheduled tasks. A request or service marked [Authenticated] needs
+// the admin's API key. Usage: EmbyServer <library file> <data folder> [port]
 using System.ComponentModel;
 using System.Reflection;
+using System.Security.Authentication;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using EmbyServer;
 using MediaBrowser.Common.Plugins;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Model.Services;
 using MediaBrowser.Model.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -23,6 +26,16 @@ if (args.Length < 2)
 }
 
 var port = args.Length > 2 ? int.Parse(args[2]) : 8096;
+
+// The stand-in's one sign-in: the admin's API key, kept in <data folder>/api_key and made on first start.
+var keyFile = Path.Combine(args[1], "api_key");
+if (!File.Exists(keyFile))
+{
+    Directory.CreateDirectory(args[1]);
+    File.WriteAllText(keyFile, Guid.NewGuid().ToString("N"));
+}
+
+var apiKey = File.ReadAllText(keyFile).Trim();
 var logManager = new LogManager();
 var logger = logManager.GetLogger("EmbyServer");
 var services = new List<object>
@@ -76,7 +89,7 @@ app.Run(async context =>
 
     logger.Info("{0} {1}{2} -> {3}", context.Request.Method, context.Request.Path, context.Request.QueryString, context.Response.StatusCode);
 });
-logger.Info("Listening on http://127.0.0.1:{0}/ with {1} route(s)", port, routes.Count);
+logger.Info("Listening on http://127.0.0.1:{0}/ with {1} route(s); the admin's page: http://127.0.0.1:{0}/?api_key={2}", port, routes.Count, apiKey);
 await app.RunAsync();
 return 0;
 
@@ -93,13 +106,19 @@ async Task Handle(HttpRequest request, HttpResponse response)
             throw new KeyNotFoundException(matches.Count == 0 ? $"No route for {path}." : $"{request.Method} is not served at {path}.");
         }
 
+        var authenticated = route.Handler.GetType().GetCustomAttribute<AuthenticatedAttribute>() ?? route.Type.GetCustomAttribute<AuthenticatedAttribute>();
+        if (authenticated != null && (request.Headers["X-Emby-Token"].FirstOrDefault() ?? request.Query["api_key"].FirstOrDefault()) != apiKey)
+        {
+            throw new AuthenticationException("This request needs the admin's API key, in an X-Emby-Token header or an api_key parameter.");
+        }
+
         result = route.Method.Invoke(route.Handler, new[] { await Bind(route.Type, request, match) });
         response.StatusCode = result is null ? 204 : 200;
     }
     catch (Exception e)
     {
         var error = e is TargetInvocationException { InnerException: { } inner } ? inner : e;
-        response.StatusCode = error is KeyNotFoundException ? 404 : 500;
+        response.StatusCode = error switch { KeyNotFoundException => 404, AuthenticationException => 401, _ => 500 };
         result = error.Message;
     }
 

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using System.Text.Json;
 using Emby.Temporal.Plugin.Api;
 using Emby.Temporal.Plugin.Configuration;
@@ -14,7 +16,7 @@ public class JobTests
     private static readonly DateTimeOffset PremiereMidnight = new(2001, 5, 4, 0, 0, 0, TimeSpan.Zero);
 
     [Fact]
-    public void Rules_AreSavedListedAndOrphansDeleted()
+    public async Task Rules_AreSavedListedAndOrphansDeleted()
     {
         using var server = new TestServer();
         var goneLibrary = Guid.NewGuid();
@@ -33,6 +35,15 @@ public class JobTests
         var saved = server.NewPlugin().Configuration.LibraryRules;
         Assert.Equal(MoviesId, Assert.Single(saved).LibraryId);
         Assert.Equal(DateSource.ProductionYearJan1, saved[0].DateSource);
+
+        // Over HTTP, only the admin's API key lets a rule be saved.
+        var (client, apiKey) = await server.StartProgramAsync();
+        using var rule = new StringContent($$"""{ "LibraryId": "{{ShowsId}}", "Enabled": true }""", Encoding.UTF8, "application/json");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("Temporal/Rules", rule)).StatusCode);
+        Assert.Single(server.NewPlugin().Configuration.LibraryRules);
+        client.DefaultRequestHeaders.Add("X-Emby-Token", apiKey);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("Temporal/Rules", rule)).StatusCode);
+        Assert.Equal(2, server.NewPlugin().Configuration.LibraryRules.Count);
     }
 
     [Fact]
@@ -135,21 +146,29 @@ public class JobTests
     [Fact]
     public async Task IncrementalPass_HandlesOnlyItemsSavedSinceItsLastRun()
     {
-        using var server = new TestServer();
+        using var server = new TestServer(dateLastSaved: "2000-01-01T00:00:00Z");
         server.SaveRule(MoviesId, DateSource.PremiereDate);
+        server.SaveRule(ShowsId, DateSource.FileModifiedDate, TimeOfDayPolicy.PreserveOriginalTime);
         var task = new IncrementalPassTask(server.Library, server.FileSystem, server.LogManager);
 
         await task.Execute(default, new Progress<double>());
         Assert.Equal(PremiereMidnight, server.Stored(PremieredMovie).DateCreated);
-        Assert.NotNull(server.NewPlugin().Configuration.LibraryRules.Single().LastIncrementalRunUtc);
+        Assert.Equal(Episode2File, server.Stored(Series).DateCreated);
+        Assert.NotNull(server.NewPlugin().Configuration.LibraryRules[0].LastIncrementalRunUtc);
 
+        // The movie was saved while the first pass ran, after its query: this pass takes it up; the unsaved one it leaves.
         server.SaveRule(MoviesId, DateSource.ProductionYearJan1);
-        var saved = server.Library.GetItemById(UndatedMovie)!;
-        server.Library.UpdateItems(new() { saved }, null, ItemUpdateType.MetadataEdit, new MetadataRefreshOptions(server.FileSystem), default);
+        await task.Execute(default, new Progress<double>());
+        Assert.Equal(new DateTimeOffset(2001, 1, 1, 0, 0, 0, TimeSpan.Zero), server.Stored(PremieredMovie).DateCreated);
+        Assert.Equal(Added, server.Stored(UndatedMovie).DateCreated);
+
+        // A saved series keeps the earliest file date of all its episodes, not only of the one saved with it.
+        var saved = new[] { UndatedMovie, Series, Episode3 }.Select(id => server.Library.GetItemById(id)!).ToList();
+        server.Library.UpdateItems(saved, null, ItemUpdateType.MetadataEdit, new MetadataRefreshOptions(server.FileSystem), default);
         await task.Execute(default, new Progress<double>());
 
         Assert.Equal(new DateTimeOffset(1999, 1, 1, 0, 0, 0, TimeSpan.Zero), server.Stored(UndatedMovie).DateCreated);
-        Assert.Equal(PremiereMidnight, server.Stored(PremieredMovie).DateCreated);
+        Assert.Equal(Episode2File, server.Stored(Series).DateCreated);
     }
 
     [Fact]

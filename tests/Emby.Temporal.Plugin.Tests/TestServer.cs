@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Emby.Temporal.Plugin.Api;
 using Emby.Temporal.Plugin.Configuration;
 using EmbyServer;
@@ -22,6 +25,7 @@ internal sealed class TestServer : IDisposable
     public static readonly Guid Series = new("20000000-0000-0000-0000-000000000001");
     public static readonly Guid Season1 = new("20000000-0000-0000-0000-000000000002");
     public static readonly Guid Season2 = new("20000000-0000-0000-0000-000000000003");
+    public static readonly Guid Episode3 = new("20000000-0000-0000-0000-000000000006");
 
     /// <summary>The dates every item starts with.</summary>
     public static readonly DateTimeOffset Added = new(2024, 1, 1, 12, 0, 0, TimeSpan.Zero);
@@ -33,6 +37,7 @@ internal sealed class TestServer : IDisposable
     public static readonly DateTimeOffset Episode3File = new(2021, 1, 1, 10, 0, 0, TimeSpan.Zero);
 
     private readonly string _folder = Directory.CreateTempSubdirectory("temporal").FullName;
+    private Process? _program;
 
     public TestServer(string? dateLastSaved = null)
     {
@@ -91,8 +96,43 @@ internal sealed class TestServer : IDisposable
         Service.Post(new SaveRule { LibraryId = libraryId, Enabled = enabled, DateSource = source, TimeOfDayPolicy = policy, ItemTypeScope = ItemTypeScope.All, RespectItemExclusions = true });
     }
 
+    /// <summary>
+    /// Starts the server program over this library file and data folder, and returns a client of it
+    /// once it answers, with the admin's API key that the program made.
+    /// </summary>
+    public async Task<(HttpClient Client, string ApiKey)> StartProgramAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { Path.Combine(AppContext.BaseDirectory, "EmbyServer.dll"), LibraryFile, Path.Combine(_folder, "data"), port.ToString() } };
+        _program = Process.Start(start)!;
+        _program.OutputDataReceived += (_, _) => { };
+        _program.BeginOutputReadLine();
+
+        var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                await client.GetAsync("Plugins");
+                return (client, File.ReadAllText(Path.Combine(_folder, "data", "api_key")));
+            }
+            catch (HttpRequestException) when (tries < 100)
+            {
+                await Task.Delay(100);
+            }
+        }
+    }
+
     /// <summary>The item as the library file now holds it.</summary>
     public BaseItem Stored(Guid itemId) => new LibraryManager(LibraryFile).GetItemById(itemId)!;
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose()
+    {
+        _program?.Kill();
+        _program?.WaitForExit();
+        Directory.Delete(_folder, recursive: true);
+    }
 }

@@ -9,6 +9,7 @@ using Emby.Temporal.Plugin.Snapshots;
 using MediaBrowser.Common.Security;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Library;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Controller.Providers;
 using MediaBrowser.Model.IO;
 using MediaBrowser.Model.Logging;
@@ -153,6 +154,7 @@ namespace Emby.Temporal.Plugin.Api
     }
     #endregion
 
+    [Authenticated(Roles = "Admin")]
     public class TemporalService : IService
     {
         private readonly ILibraryManager _libraryManager;

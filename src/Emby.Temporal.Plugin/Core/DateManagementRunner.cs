@@ -1,5 +1,6 @@
 using Emby.Temporal.Plugin.Configuration;
 using MediaBrowser.Controller.Entities;
+using MediaBrowser.Controller.Entities.TV;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.IO;
 using MediaBrowser.Model.Logging;
@@ -74,12 +75,13 @@ public sealed class DateManagementRunner
         foreach (var rule in activeRules)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            var passStartUtc = DateTimeOffset.UtcNow;
             var libraryResult = await RunLibraryAsync(rule, settings, kind, dryRun, cancellationToken).ConfigureAwait(false);
             runResult.LibraryResults.Add(libraryResult);
 
             if (!dryRun && kind == PassKind.Incremental)
             {
-                rule.LastIncrementalRunUtc = DateTimeOffset.UtcNow;
+                rule.LastIncrementalRunUtc = passStartUtc;
             }
 
             completedRules++;
@@ -124,7 +126,15 @@ public sealed class DateManagementRunner
             return result;
         }
 
-        var resolutions = await _dateResolver.ResolveAsync(rule, items, cancellationToken).ConfigureAwait(false);
+        // A file date rolls up into series and seasons from all their episodes in scope, not only the recently
+        // saved ones; those others are resolved for the roll-up alone.
+        var rollUp = query.MinDateLastSaved.HasValue && items.Any(i => i is Series or Season)
+            && rule.DateSource is DateSource.FileCreatedDate or DateSource.FileModifiedDate
+            ? _libraryManager.GetItemList(new InternalItemsQuery { Recursive = true, AncestorIds = query.AncestorIds, IncludeItemTypes = query.IncludeItemTypes })
+                .OfType<Episode>().ExceptBy(items.Select(i => i.Id), i => i.Id)
+            : Enumerable.Empty<BaseItem>();
+        var resolutions = (await _dateResolver.ResolveAsync(rule, items.Concat(rollUp).ToList(), cancellationToken).ConfigureAwait(false))
+            .Take(items.Length).ToList();
         var itemById = items.ToDictionary(i => i.Id);
 
         result.Evaluated = resolutions.Count;
