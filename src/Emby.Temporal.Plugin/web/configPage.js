@@ -1,8 +1,8 @@
 define([], function () {
     'use strict';
 
-    function url(path) {
-        return ApiClient.getUrl('Temporal/' + path);
+    function url(path, params) {
+        return ApiClient.getUrl('Temporal/' + path, params);
     }
 
     function send(type, path, data) {
@@ -72,7 +72,7 @@ define([], function () {
                 button(actions, snapshot.Pinned ? 'Unpin' : 'Pin', function () { call(send('POST', path + '/pin', { Pinned: !snapshot.Pinned }), reload); });
                 button(actions, 'Delete', function () { call(send('DELETE', path), reload); });
                 var link = document.createElement('a');
-                link.href = ApiClient.getUrl('Temporal/' + path + '/export', { api_key: ApiClient.accessToken() });
+                link.href = url(path + '/export', { api_key: ApiClient.accessToken() });
                 link.textContent = 'Export';
                 actions.appendChild(link);
             });
