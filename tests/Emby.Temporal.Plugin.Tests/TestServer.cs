@@ -37,6 +37,7 @@ internal sealed class TestServer : IDisposable
     public static readonly DateTimeOffset Episode3File = new(2021, 1, 1, 10, 0, 0, TimeSpan.Zero);
 
     private readonly string _folder = Directory.CreateTempSubdirectory("temporal").FullName;
+    private string DataFolder => Path.Combine(_folder, "data");
     private Process? _program;
 
     public TestServer(string? dateLastSaved = null)
@@ -87,7 +88,7 @@ internal sealed class TestServer : IDisposable
 
     /// <summary>A plugin as the server makes it at start-up over the same data folder.</summary>
     public Plugin NewPlugin() =>
-        new(new ApplicationPaths(Path.Combine(_folder, "data")), new XmlSerializer(), new EmbyServer.JsonSerializer(), LogManager);
+        new(new ApplicationPaths(DataFolder), new XmlSerializer(), new EmbyServer.JsonSerializer(), LogManager);
 
     /// <summary>Saves a rule through the API, with no throttling between write batches.</summary>
     public void SaveRule(Guid libraryId, DateSource source, TimeOfDayPolicy policy = TimeOfDayPolicy.Midnight, bool enabled = true)
@@ -106,7 +107,7 @@ internal sealed class TestServer : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { Path.Combine(AppContext.BaseDirectory, "EmbyServer.dll"), LibraryFile, Path.Combine(_folder, "data"), port.ToString() } };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { Path.Combine(AppContext.BaseDirectory, "EmbyServer.dll"), LibraryFile, DataFolder, port.ToString() } };
         _program = Process.Start(start)!;
         _program.OutputDataReceived += (_, _) => { };
         _program.BeginOutputReadLine();
@@ -117,7 +118,7 @@ internal sealed class TestServer : IDisposable
             try
             {
                 await client.GetAsync("Plugins");
-                return (client, File.ReadAllText(Path.Combine(_folder, "data", "api_key")));
+                return (client, File.ReadAllText(Path.Combine(DataFolder, "api_key")));
             }
             catch (HttpRequestException) when (tries < 100)
             {
