@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Emby.Temporal.Plugin.Configuration;
+using Emby.Temporal.Plugin.Snapshots;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Model.Drawing;
@@ -14,10 +15,10 @@ namespace Emby.Temporal.Plugin
     public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages, IHasThumbImage
     {
         public const string StaticPluginName = "Temporal";
-        private static readonly System.Guid PluginGuid = new System.Guid("a4aa178a-05e8-4606-8024-6b5ad4d88b3e");
+        private static readonly Guid PluginGuid = new Guid("a4aa178a-05e8-4606-8024-6b5ad4d88b3e");
 
         private readonly ILogger _logger;
-        private readonly System.Lazy<Emby.Temporal.Plugin.Snapshots.ISnapshotStore> _snapshotStore;
+        private readonly Lazy<ISnapshotStore> _snapshotStore;
 
         public static Plugin Instance { get; private set; } = null;
 
@@ -26,22 +27,22 @@ namespace Emby.Temporal.Plugin
         {
             Instance = this;
             _logger = logManager.GetLogger(StaticPluginName);
-            _snapshotStore = new System.Lazy<Emby.Temporal.Plugin.Snapshots.ISnapshotStore>(
-                () => new Emby.Temporal.Plugin.Snapshots.JsonSnapshotStore(SnapshotStoreDirectory, jsonSerializer));
+            _snapshotStore = new Lazy<ISnapshotStore>(
+                () => new JsonSnapshotStore(SnapshotStoreDirectory, jsonSerializer));
         }
 
         /// <summary>
         /// The single snapshot store for the whole plugin, created lazily on
         /// first use and shared by every caller.
         /// </summary>
-        public Emby.Temporal.Plugin.Snapshots.ISnapshotStore SnapshotStore => _snapshotStore.Value;
+        public ISnapshotStore SnapshotStore => _snapshotStore.Value;
 
         public override string Name => StaticPluginName;
 
         public override string Description =>
             "Replaces the \"Date Added\" value Emby records for library items with a value derived from the item's own metadata, on a per-library, configurable basis.";
 
-        public override System.Guid Id => PluginGuid;
+        public override Guid Id => PluginGuid;
 
         public string SnapshotStoreDirectory
         {

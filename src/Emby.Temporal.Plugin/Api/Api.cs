@@ -163,7 +163,7 @@ namespace Emby.Temporal.Plugin.Api
         private readonly IDateResolver _dateResolver;
         private readonly ILibraryRuleReconciler _reconciler;
         private readonly ISecurityManager _securityManager;
-        private static Emby.Temporal.Plugin.Snapshots.ISnapshotStore SnapshotStore => Emby.Temporal.Plugin.Plugin.Instance.SnapshotStore;
+        private static ISnapshotStore SnapshotStore => Plugin.Instance.SnapshotStore;
 
         public TemporalService(
             ILibraryManager libraryManager,
@@ -182,7 +182,7 @@ namespace Emby.Temporal.Plugin.Api
         #region Configuration endpoints
         public object Get(GetLibraries request)
         {
-            var config = Emby.Temporal.Plugin.Plugin.Instance.Configuration;
+            var config = Plugin.Instance.Configuration;
             _reconciler.Reconcile(config.LibraryRules);
             var rulesByLibrary = config.LibraryRules.ToDictionary(r => r.LibraryId);
 
@@ -209,7 +209,7 @@ namespace Emby.Temporal.Plugin.Api
 
         public void Post(SaveRule request)
         {
-            var config = Emby.Temporal.Plugin.Plugin.Instance.Configuration;
+            var config = Plugin.Instance.Configuration;
             var existing = config.LibraryRules.FirstOrDefault(r => r.LibraryId == request.LibraryId);
             if (existing == null)
             {
@@ -226,19 +226,19 @@ namespace Emby.Temporal.Plugin.Api
             existing.RespectItemExclusions = request.RespectItemExclusions;
 
             _reconciler.Reconcile(config.LibraryRules);
-            Emby.Temporal.Plugin.Plugin.Instance.SaveConfiguration();
+            Plugin.Instance.SaveConfiguration();
         }
 
         public void Delete(DeleteRule request)
         {
-            var config = Emby.Temporal.Plugin.Plugin.Instance.Configuration;
+            var config = Plugin.Instance.Configuration;
             config.LibraryRules.RemoveAll(r => r.LibraryId == request.LibraryId && r.IsOrphaned);
-            Emby.Temporal.Plugin.Plugin.Instance.SaveConfiguration();
+            Plugin.Instance.SaveConfiguration();
         }
 
         public object Get(GetGlobalSettings request)
         {
-            return Emby.Temporal.Plugin.Plugin.Instance.Configuration.GlobalSettings;
+            return Plugin.Instance.Configuration.GlobalSettings;
         }
 
         public object Get(GetPremiereStatus request)
@@ -252,14 +252,14 @@ namespace Emby.Temporal.Plugin.Api
 
         public void Post(SaveGlobalSettings request)
         {
-            var settings = Emby.Temporal.Plugin.Plugin.Instance.Configuration.GlobalSettings;
+            var settings = Plugin.Instance.Configuration.GlobalSettings;
             settings.DryRunDefault = request.DryRunDefault;
             settings.BatchSize = request.BatchSize;
             settings.ThrottleMs = request.ThrottleMs;
             settings.LogVerbosity = request.LogVerbosity;
             settings.MaxSnapshotsPerLibrary = request.MaxSnapshotsPerLibrary;
             settings.MaxSnapshotAgeDays = request.MaxSnapshotAgeDays;
-            Emby.Temporal.Plugin.Plugin.Instance.SaveConfiguration();
+            Plugin.Instance.SaveConfiguration();
         }
         #endregion
 
@@ -276,15 +276,15 @@ namespace Emby.Temporal.Plugin.Api
 
         private LibraryRunSummaryDto RunOne(Guid libraryId, bool dryRun)
         {
-            var config = Emby.Temporal.Plugin.Plugin.Instance.Configuration;
+            var config = Plugin.Instance.Configuration;
             var rule = config.LibraryRules.FirstOrDefault(r => r.LibraryId == libraryId)
-                       ?? throw new System.Collections.Generic.KeyNotFoundException($"No Temporal rule configured for library {libraryId}.");
+                       ?? throw new KeyNotFoundException($"No Temporal rule configured for library {libraryId}.");
 
-            var runner = new Emby.Temporal.Plugin.Core.DateManagementRunner(_libraryManager, _fileSystem, _dateResolver, _reconciler, _logger);
+            var runner = new DateManagementRunner(_libraryManager, _fileSystem, _dateResolver, _reconciler, _logger);
             var result = runner.RunAsync(new[] { rule }, config.GlobalSettings, PassKind.FullValidation, dryRun, progress: null, cancellationToken: CancellationToken.None).GetAwaiter().GetResult();
             if (!dryRun)
             {
-                Emby.Temporal.Plugin.Plugin.Instance.SaveConfiguration();
+                Plugin.Instance.SaveConfiguration();
             }
 
             var lib = result.LibraryResults.FirstOrDefault() ?? new LibraryRunResult { LibraryId = libraryId };
@@ -300,13 +300,13 @@ namespace Emby.Temporal.Plugin.Api
 
         public object Post(CreateSnapshot request)
         {
-            var items = _libraryManager.GetItemList(new MediaBrowser.Controller.Entities.InternalItemsQuery
+            var items = _libraryManager.GetItemList(new InternalItemsQuery
             {
                 Recursive = true,
                 AncestorIds = new[] { _libraryManager.GetInternalId(request.LibraryId) },
                 IncludeItemTypes = new[] { "Movie", "Series", "Season", "Episode" }
             })
-            .Select(i => new Emby.Temporal.Plugin.Snapshots.SnapshotItem
+            .Select(i => new SnapshotItem
             {
                 ItemId = i.Id,
                 DateCreatedUtc = i.DateCreated,
@@ -319,7 +319,7 @@ namespace Emby.Temporal.Plugin.Api
                 : request.Name;
 
             var snapshot = SnapshotStore.Save(request.LibraryId, name, items, pinned: false);
-            var settings = Emby.Temporal.Plugin.Plugin.Instance.Configuration.GlobalSettings;
+            var settings = Plugin.Instance.Configuration.GlobalSettings;
             SnapshotStore.ApplyRetention(request.LibraryId, settings.MaxSnapshotsPerLibrary, settings.MaxSnapshotAgeDays);
             return ToDto(snapshot);
         }
@@ -327,11 +327,11 @@ namespace Emby.Temporal.Plugin.Api
         public void Post(RestoreSnapshot request)
         {
             var snapshot = SnapshotStore.Get(request.SnapshotId)
-                           ?? throw new System.Collections.Generic.KeyNotFoundException($"Snapshot {request.SnapshotId} not found.");
+                           ?? throw new KeyNotFoundException($"Snapshot {request.SnapshotId} not found.");
 
             foreach (var chunk in Chunk(snapshot.Items, size: 200))
             {
-                var updating = new List<MediaBrowser.Controller.Entities.BaseItem>(chunk.Count);
+                var updating = new List<BaseItem>(chunk.Count);
                 foreach (var entry in chunk)
                 {
                     var item = _libraryManager.GetItemById(entry.ItemId);
@@ -350,7 +350,7 @@ namespace Emby.Temporal.Plugin.Api
                     _libraryManager.UpdateItems(
                         updating,
                         parent: null,
-                        updateReason: MediaBrowser.Controller.Library.ItemUpdateType.MetadataEdit,
+                        updateReason: ItemUpdateType.MetadataEdit,
                         metadataRefreshOptions: new MetadataRefreshOptions(_fileSystem),
                         cancellationToken: CancellationToken.None);
                 }
@@ -370,8 +370,8 @@ namespace Emby.Temporal.Plugin.Api
         public object Get(ExportSnapshot request)
         {
             var snapshot = SnapshotStore.Get(request.SnapshotId)
-                           ?? throw new System.Collections.Generic.KeyNotFoundException($"Snapshot {request.SnapshotId} not found.");
-            return System.Text.Json.JsonSerializer.Serialize(snapshot);
+                           ?? throw new KeyNotFoundException($"Snapshot {request.SnapshotId} not found.");
+            return JsonSerializer.Serialize(snapshot);
         }
 
         private static IEnumerable<List<T>> Chunk<T>(IReadOnlyList<T> source, int size)
@@ -399,7 +399,7 @@ namespace Emby.Temporal.Plugin.Api
             LastIncrementalRunUtc = rule?.LastIncrementalRunUtc
         };
 
-        private static SnapshotDto ToDto(Emby.Temporal.Plugin.Snapshots.LibrarySnapshot snapshot) => new SnapshotDto
+        private static SnapshotDto ToDto(LibrarySnapshot snapshot) => new SnapshotDto
         {
             SnapshotId = snapshot.SnapshotId,
             LibraryId = snapshot.LibraryId,
@@ -409,7 +409,7 @@ namespace Emby.Temporal.Plugin.Api
             ItemCount = snapshot.Items.Count
         };
 
-        private static LibraryRunSummaryDto ToSummaryDto(Emby.Temporal.Plugin.Core.LibraryRunResult result) => new LibraryRunSummaryDto
+        private static LibraryRunSummaryDto ToSummaryDto(LibraryRunResult result) => new LibraryRunSummaryDto
         {
             LibraryId = result.LibraryId,
             Evaluated = result.Evaluated,

@@ -2,6 +2,7 @@ using Emby.Temporal.Plugin.Configuration;
 using MediaBrowser.Controller.Entities;
 using MediaBrowser.Controller.Entities.TV;
 using MediaBrowser.Controller.Library;
+using MediaBrowser.Controller.Providers;
 using MediaBrowser.Model.IO;
 using MediaBrowser.Model.Logging;
 
@@ -140,7 +141,7 @@ public sealed class DateManagementRunner
         result.Evaluated = resolutions.Count;
         result.Details.AddRange(resolutions);
 
-        var changed = new List<(MediaBrowser.Controller.Entities.BaseItem Item, ResolutionResult Resolution)>();
+        var changed = new List<(BaseItem Item, ResolutionResult Resolution)>();
         foreach (var resolution in resolutions)
         {
             if (resolution.ExcludedByLock)
@@ -172,7 +173,7 @@ public sealed class DateManagementRunner
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var batchForUpdate = new List<MediaBrowser.Controller.Entities.BaseItem>(batch.Count);
+            var batchForUpdate = new List<BaseItem>(batch.Count);
             foreach (var (item, resolution) in batch)
             {
                 var oldCreated = item.DateCreated;
@@ -191,7 +192,7 @@ public sealed class DateManagementRunner
                 batchForUpdate,
                 parent: null,
                 ItemUpdateType.MetadataEdit,
-                new MediaBrowser.Controller.Providers.MetadataRefreshOptions(_fileSystem),
+                new MetadataRefreshOptions(_fileSystem),
                 cancellationToken);
 
             if (settings.ThrottleMs > 0)

@@ -19,7 +19,7 @@ public class IncrementalPassTask : IScheduledTask, IConfigurableScheduledTask
     {
         _libraryManager = libraryManager;
         _fileSystem = fileSystem;
-        _dateResolver = new DateResolver(fileSystem, new Core.ItemExclusionChecker());
+        _dateResolver = new DateResolver(fileSystem, new ItemExclusionChecker());
         _reconciler = new LibraryRuleReconciler(libraryManager);
         _logger = logManager.GetLogger(nameof(IncrementalPassTask));
     }
@@ -49,8 +49,8 @@ public class IncrementalPassTask : IScheduledTask, IConfigurableScheduledTask
         var configuration = Plugin.Instance.Configuration;
         _logger.Info("Temporal: starting Incremental Pass ({0} library rule(s) configured).", configuration.LibraryRules.Count);
 
-        var runner = new Core.DateManagementRunner(_libraryManager, _fileSystem, _dateResolver, _reconciler, _logger);
-        await runner.RunAsync(configuration.LibraryRules, configuration.GlobalSettings, Core.PassKind.Incremental,
+        var runner = new DateManagementRunner(_libraryManager, _fileSystem, _dateResolver, _reconciler, _logger);
+        await runner.RunAsync(configuration.LibraryRules, configuration.GlobalSettings, PassKind.Incremental,
             dryRun: false, progress, cancellationToken,
             respectEnabledFlag: true).ConfigureAwait(false);
 
