@@ -243,11 +243,10 @@ namespace Emby.Temporal.Plugin.Api
 
         public object Get(GetPremiereStatus request)
         {
-            var status = new PremiereStatusDto
+            return new PremiereStatusDto
             {
                 IsSupporter = _securityManager.IsSupporter(CancellationToken.None).GetAwaiter().GetResult()
             };
-            return status;
         }
 
         public void Post(SaveGlobalSettings request)

@@ -213,7 +213,7 @@ public sealed class DateManagementRunner
             return AllItemTypes;
         }
 
-        var types = new List<string>(4);
+        var types = new List<string>(AllItemTypes.Length);
         if (scope.HasFlag(ItemTypeScope.Movie)) types.Add("Movie");
         if (scope.HasFlag(ItemTypeScope.Series)) types.Add("Series");
         if (scope.HasFlag(ItemTypeScope.Season)) types.Add("Season");
