@@ -1,7 +1,7 @@
 namespace Emby.Temporal.Plugin.Configuration;
 
 /// <summary>
-/// Specifies which date value should be read and used by path-resolution
+/// Specifies which date value should be read and used by date-resolution
 /// logic.
 /// </summary>
 public enum DateSource

@@ -11,8 +11,8 @@ public interface ISnapshotStore
     /// <summary>Lists the snapshots of a library.</summary>
     IReadOnlyList<LibrarySnapshot> ListByLibrary(Guid libraryId);
 
-    /// <summary>Gets a snapshot by id.</summary>
-    LibrarySnapshot Get(Guid snapshotId);
+    /// <summary>Gets a snapshot by id, or null when there is none.</summary>
+    LibrarySnapshot? Get(Guid snapshotId);
 
     /// <summary>Deletes a snapshot.</summary>
     void Delete(Guid snapshotId);
