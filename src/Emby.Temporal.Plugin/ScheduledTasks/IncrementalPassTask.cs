@@ -1,4 +1,3 @@
-using Emby.Temporal.Plugin.Configuration;
 using Emby.Temporal.Plugin.Core;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.IO;

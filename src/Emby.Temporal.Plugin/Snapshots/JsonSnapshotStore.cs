@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-using Emby.Temporal.Plugin.Configuration;
 using MediaBrowser.Model.Serialization;
 
 namespace Emby.Temporal.Plugin.Snapshots;
